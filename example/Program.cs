@@ -28,7 +28,7 @@ Console.WriteLine($"  chest       {Items(chest)}");
 Console.WriteLine($"  empty chest {Items(emptyChest)}");
 Console.WriteLine($"Unloaded oven {Oven(ovens[1])}");
 Console.WriteLine($"  chest       {Items(chests[1])}");
-Console.WriteLine("On the ground: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemDrop>().Select(drop => $"{drop.name} x{drop.m_itemData.m_stack}")));
+Console.WriteLine("On the ground: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemDrop>().Select(drop => $"{drop.name} x{drop.m_itemData.m_stack}").DefaultIfEmpty("nothing")));
 
 static string Slot(ZDO oven, int slot) => oven.GetString("slot" + slot, "");
 
@@ -38,4 +38,4 @@ static string Oven(ZDO oven)
     return $"[{string.Join(", ", slots)}] fuel {oven.GetFloat(ZDOVars.s_fuel, 0f):F2}";
 }
 
-static string Items(ZDO chest) => string.Join(", ", World.Inventory(chest).GetAllItems().Select(item => $"{item.m_dropPrefab.name} x{item.m_stack}"));
+static string Items(ZDO chest) => string.Join(", ", World.Inventory(chest).GetAllItems().Select(item => $"{item.m_dropPrefab.name} x{item.m_stack}").DefaultIfEmpty("(empty)"));

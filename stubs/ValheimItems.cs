@@ -140,25 +140,32 @@ public sealed class Container : MonoBehaviour
     public int m_width;
     public int m_height;
     private Inventory m_inventory;
+    private ZDO m_zdo;
+    private byte[] m_loaded;
 
-    // The inventory is loaded from the ZDO and saved back there on every change, so the chest keeps
-    // its items when its area unloads.
+    // Every change is saved to the ZDO, so the chest keeps its items when its area unloads.
     private void Awake()
     {
-        ZDO zdo = GetComponent<ZNetView>().GetZDO();
+        m_zdo = GetComponent<ZNetView>().GetZDO();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
-        byte[] saved = zdo.GetByteArray(ZDOVars.s_items, null);
-        if (saved != null)
-        {
-            m_inventory.Load(new ZPackage(saved));
-        }
         m_inventory.m_onChanged = () =>
         {
             ZPackage package = new ZPackage();
             m_inventory.Save(package);
-            zdo.Set(ZDOVars.s_items, package.GetArray());
+            m_loaded = package.GetArray();
+            m_zdo.Set(ZDOVars.s_items, m_loaded);
         };
     }
 
-    public Inventory GetInventory() => m_inventory;
+    // The items are loaded again when the ZDO was written elsewhere, as the plugin does for unloaded ovens.
+    public Inventory GetInventory()
+    {
+        byte[] saved = m_zdo.GetByteArray(ZDOVars.s_items, null);
+        if (saved != m_loaded)
+        {
+            m_loaded = saved;
+            m_inventory.Load(new ZPackage(saved));
+        }
+        return m_inventory;
+    }
 }
