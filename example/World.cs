@@ -1,6 +1,5 @@
 // The host's part: starts the stand-in game as a server, loads the plugin as BepInEx does, places
 // pieces and runs frames. The example and the tests both build their worlds with these methods.
-using System.Linq;
 using AutoOven;
 using UnityEngine;
 
