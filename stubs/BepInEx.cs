@@ -68,14 +68,12 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        public ConfigEntry(string section, string key, T value)
+        public ConfigEntry(string key, T value)
         {
-            Section = section;
             Key = key;
             Value = value;
         }
 
-        public string Section { get; }
         public string Key { get; }
         public T Value { get; set; }
     }
@@ -95,7 +93,7 @@ namespace BepInEx.Configuration
                 .FirstOrDefault(text => text.Split('=')[0].Trim() == key);
             if (line != null)
             {
-                return new ConfigEntry<T>(section, key, (T)Convert.ChangeType(line.Split('=', 2)[1].Trim(), typeof(T), CultureInfo.InvariantCulture));
+                return new ConfigEntry<T>(key, (T)Convert.ChangeType(line.Split('=', 2)[1].Trim(), typeof(T), CultureInfo.InvariantCulture));
             }
 
             // A missing key is written with its default, so a user can edit it and start again.
@@ -111,7 +109,7 @@ namespace BepInEx.Configuration
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllLines(path, lines);
-            return new ConfigEntry<T>(section, key, defaultValue);
+            return new ConfigEntry<T>(key, defaultValue);
         }
     }
 }
