@@ -15,7 +15,7 @@ public static class World
         GameContent.Start(isServer);
         for (int player = 1; player <= players; player++)
         {
-            ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = "Player" + player, m_position = PlayerPosition });
+            ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = "Player" + player, m_position = PlayerPosition, m_characterID = new ZDOID(1000 + player, 1) });
         }
         return plugin;
     }

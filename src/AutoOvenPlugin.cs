@@ -874,10 +874,17 @@ namespace AutoOven
         // remove items from that chest, so ownership is claimed before a transfer.
         private static bool ClaimZdoOwnership(ZDO zdo)
         {
-            // On the server, ownership is always taken, whoever held it. Elsewhere it is taken
-            // only when the ZDO is unowned or already owned by this session.
+            // On the server, ownership is taken unless a connected player's client holds it, as
+            // that client simulates the ZDO. Elsewhere it is taken only when the ZDO is unowned or
+            // already owned by this session.
             if (ZNet.instance != null && ZNet.instance.IsServer())
             {
+                long holder = zdo.GetOwner();
+                if (holder != 0 && holder != ZDOMan.GetSessionID() && ZNet.instance.GetPlayerList().Any(player => player.m_characterID.UserID == holder))
+                {
+                    return false;
+                }
+
                 zdo.SetOwner(ZDOMan.GetSessionID());
                 return zdo.IsOwner();
             }

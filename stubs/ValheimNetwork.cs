@@ -102,6 +102,7 @@ public sealed class ZNet
     {
         public string m_name;
         public Vector3 m_position;
+        public ZDOID m_characterID;
     }
 
     /// <summary>The connected players; the host adds and removes them.</summary>
