@@ -363,9 +363,10 @@ namespace AutoOven
             float fuel = oven.GetFloat(ZDOVars.s_fuel, 0f);
             bool hasUncooked = HasUncookedPersistedItem(oven, station);
 
-            if (station.m_useFuel && station.m_secPerFuel > 0)
+            if (station.m_useFuel && station.m_secPerFuel > 0 && (station.m_useFueldWhileEmpty || hasUncooked))
             {
-                // Fuel burns in proportion to elapsed time. For example, with m_secPerFuel = 5000
+                // Fuel burns in proportion to elapsed time, only while a slot holds an uncooked item
+                // or the station burns fuel while empty. For example, with m_secPerFuel = 5000
                 // and 3 seconds elapsed, fuel drops by 0.0006. It is clamped at 0 so it never goes
                 // negative.
                 fuel = Mathf.Max(0f, fuel - elapsedSeconds / station.m_secPerFuel);
@@ -1109,8 +1110,8 @@ namespace AutoOven
 
         private void UnloadFinishedItems(CookingStation oven, List<Container> chests)
         {
-            // TryTakeFinished always returns the lowest-numbered done slot. The slot must be
-            // cleared before the next iteration, or the same slot is taken again.
+            // TryTakeFinished always returns the lowest-numbered done or burnt slot. The slot must
+            // be cleared before the next iteration, or the same slot is taken again.
             while (OvenSlots.TryTakeFinished(oven, out ItemDrop.ItemData cooked, out int slot))
             {
                 Container chest = chests.FirstOrDefault(candidate =>
@@ -1142,7 +1143,7 @@ namespace AutoOven
                 }
 
                 // If the slot cannot be cleared the loop stops. Otherwise it would find the same
-                // done slot again and add duplicates.
+                // finished slot again and add duplicates.
                 if (!OvenSlots.RemoveFinished(oven, slot))
                 {
                     break;
@@ -1302,8 +1303,9 @@ namespace AutoOven
                 slot = -1;
                 for (int current = 0; current < oven.m_slots.Length; ++current)
                 {
-                    // The slot status is a non-public enum, so it is compared by its name "Done".
-                    if (!TryGetSlot(oven, current, out string itemName, out object status) || status?.ToString() != "Done")
+                    // The slot status is a non-public enum, so it is compared by its names "Done"
+                    // and "Burnt".
+                    if (!TryGetSlot(oven, current, out string itemName, out object status) || (status?.ToString() != "Done" && status?.ToString() != "Burnt"))
                     {
                         continue;
                     }

@@ -81,8 +81,9 @@ public sealed class CookingStation : MonoBehaviour
     private ItemConversion GetConversion(string itemName) => m_conversion.FirstOrDefault(entry => entry.m_from.gameObject.name == itemName);
 
     /// <summary>
-    /// The cooking step, as owner: fuel burns by elapsed game time, and a raw slot becomes done past its
-    /// cook time, burnt past twice that where the station overcooks. A slot with no conversion is emptied.
+    /// The cooking step, as owner: fuel burns by elapsed game time while a slot is raw or the station burns
+    /// fuel while empty, and a raw slot becomes done past its cook time, burnt past twice that where the station
+    /// overcooks. A slot with no conversion is emptied.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCooking()
@@ -97,7 +98,7 @@ public sealed class CookingStation : MonoBehaviour
         float elapsed = (float)(now - new DateTime(zdo.GetLong(ZDOVars.s_startTime, now.Ticks))).TotalSeconds;
         zdo.Set(ZDOVars.s_startTime, now.Ticks);
         bool hasRaw = Enumerable.Range(0, m_slots.Length).Any(slot => GetSlotItem(slot).Length > 0 && zdo.GetInt("slotstatus" + slot, 0) == 0);
-        if (m_useFuel && m_secPerFuel > 0f)
+        if (m_useFuel && m_secPerFuel > 0f && (m_useFueldWhileEmpty || hasRaw))
         {
             zdo.Set(ZDOVars.s_fuel, Math.Max(0f, GetFuel() - elapsed / m_secPerFuel));
         }
